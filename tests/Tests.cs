@@ -54,7 +54,7 @@ namespace PWStart.Tests
         [Test]
         public void NoArgumentsShowsHint()
         {
-            using (Process process = StartPWStart(Served, Served))
+            using (Process process = StartPWStart("127.0.0.1", NoServer))
             {
                 try
                 {

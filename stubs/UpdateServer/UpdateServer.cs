@@ -67,9 +67,9 @@ namespace UpdateServer
             if ((strParts.Length == 1) && (strParts[0].Length > 0) && Directory.Exists(strPath))
             {
                 StringBuilder sbList = new StringBuilder();
-                foreach (string strFile in Directory.GetFiles(strPath))
+                using (MD5 md5 = MD5.Create())
                 {
-                    using (MD5 md5 = MD5.Create())
+                    foreach (string strFile in Directory.GetFiles(strPath))
                     {
                         string strMd5 = BitConverter.ToString(md5.ComputeHash(File.ReadAllBytes(strFile))).Replace("-", "").ToLower();
                         sbList.Append(strMd5 + " " + Path.GetFileName(strFile) + "\n");
