@@ -12,7 +12,7 @@ namespace PWStart
 {
     public partial class frmMain : Form
     {
-        string _strServer;
+        string _strServer = string.Empty;
         private static int AppId = 1000;
         private static string _StartApp;
         private DateTime _dtStart;
@@ -151,8 +151,10 @@ namespace PWStart
                 timStart.Start();
                 Application.DoEvents();
             }
-            catch
+            catch (Exception exception)
             {
+                Dalmemex.Debug.LogException("frmMain_Load", exception);
+                timStart.Start();
             }
         }
 
@@ -355,7 +357,7 @@ namespace PWStart
                 RegistryKey regKey = Registry.CurrentUser.OpenSubKey("Software\\Dalmemex\\ProWorkx");
                 if (regKey != null)
                 {
-                   strRes = regKey.GetValue(strKey).ToString();
+                   strRes = regKey.GetValue(strKey, strDefault).ToString();
                    if (strRes == null)
                     {
                         strRes = strDefault;
@@ -380,6 +382,7 @@ namespace PWStart
             }
             catch
             {
+                tcpClient.Close();
             }
             return false;
         }

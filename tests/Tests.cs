@@ -91,6 +91,10 @@ namespace PWStart.Tests
             File.Delete(Path.Combine(_strWork, "1000/args.txt"));
             StringAssert.DoesNotContain("Verwende", RunPWStart(NoBroadcastAnswer, Served, "1000", "App.exe", "b"));
             Assert.AreEqual("b", ReadArgs("1000"));
+
+            File.Delete(Path.Combine(_strWork, "1000/args.txt"));
+            RunPWStart("::1", Served, "1000", "App.exe", "c");
+            Assert.AreEqual("c", ReadArgs("1000"));
         }
 
         [Test]
