@@ -93,7 +93,7 @@ namespace PWStart
                         (_ParamList[_ParamList.Length - 1].ToLower().Trim() == "wait"))
                     {
                         Dalmemex.Debug.AddText("Parameter Text Wait: Es wird 5 Sekunden gewartet...");
-                        Thread.Sleep(0x1388);
+                        Thread.Sleep(5000);
                     }
                 }
                 if (AppId > 0)
