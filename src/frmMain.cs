@@ -83,8 +83,7 @@ namespace PWStart
                 if (strParam.Length > 2)
                 {
                     _ParamList = new string[strParam.Length - 2];
-                    int lastIndex = _ParamList.Length - 1;
-                    for (int i = 0; i <= lastIndex; i++)
+                    for (int i = 0; i < _ParamList.Length; i++)
                     {
                         _ParamList[i] = strParam[i + 2];
                     }
@@ -134,8 +133,7 @@ namespace PWStart
                     picLogo.Image = Agenda.Images.GetImage("proworkx.png", picLogo.Height, picLogo.Width);
                     string[] strTmp = UdpBroadcast.FindServer(64123);
                     _strServer = string.Empty;
-                    int lastIndex = strTmp.Length - 1;
-                    for (int i = 0; i <= lastIndex; i++)
+                    for (int i = 0; i < strTmp.Length; i++)
                     {
                         if (strTmp[i].ToLower().IndexOf("blagenda updatesrv") > -1)
                         {
@@ -277,7 +275,6 @@ namespace PWStart
             catch
             {
             }
-            return;
         }
 
         private void upc_OnFinish()
@@ -326,7 +323,6 @@ namespace PWStart
                 {
                 }
             }
-            return;
         }
 
         private void SetRegParam(string strKey, string strValue)
