@@ -12,12 +12,12 @@ namespace Dalmemex.Tools
     {
         public delegate void EventDownload(int Max, int Pos);
 
-        public delegate void EventFinsih();
+        public delegate void EventFinish();
 
         public delegate void EventUpdate(string Message);
 
         public event EventDownload OnDownload;
-        public event EventFinsih OnFinish;
+        public event EventFinish OnFinish;
         public event EventUpdate OnUpdate;
 
         private readonly string _strUrl;

@@ -218,7 +218,7 @@ namespace PWStart
                     upc = new UpdateClient();
                 }
                 upc.OnDownload += new UpdateClient.EventDownload(upc_OnDownload);
-                upc.OnFinish += new UpdateClient.EventFinsih(upc_OnFinish);
+                upc.OnFinish += new UpdateClient.EventFinish(upc_OnFinish);
                 upc.OnUpdate += new UpdateClient.EventUpdate(upc_OnUpdate);
                 try
                 {
